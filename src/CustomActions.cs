@@ -10,7 +10,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Xml;
-using Copernic.Common.SharedLibrary.Diagnostic;
 using Copernic.Common.SharedLibrary.Licensing;
 using Copernic.Common.SharedLibrary.System.Registry;
 using Copernic.Common.SharedLibrary.SystemInfo;
@@ -591,12 +590,11 @@ namespace CDS.CustomAction
                         session.Log("Fail to register SearchPlatform.dll");
                     }
 
-                    // ActionResult is combined with bitwise &. With Success = 0, any non-zero
-                    // result leaves a non-zero value, but mixing two different failure codes can
-                    // produce a value that is not a defined ActionResult. The
-                    // SearchPlatformPlugins.dll result is logged only and never included in the
-                    // combined result.
-                    result = registerResult1 & registerResult2 & registerResult3 & registerResult4;
+                    // ActionResult is combined with bitwise |. With Success = 0, any non-zero
+                    // result leaves a non-zero value; each result is Success or Failure, so the
+                    // combination is one of them. The SearchPlatformPlugins.dll result is logged
+                    // only and never included in the combined result.
+                    result = registerResult1 | registerResult2 | registerResult3 | registerResult4;
                 }
             }
             else
@@ -657,7 +655,7 @@ namespace CDS.CustomAction
                 // As in RegisterX64Dll, SearchPlatformPlugins.dll is left out of the combined
                 // result. It is unregistered last, after the proxy/stub dlls and
                 // SearchPlatform.dll, which is the reverse of the register order.
-                result = unregisterResult1 & unregisterResult2 & unregisterResult3 & unregisterResult4;
+                result = unregisterResult1 | unregisterResult2 | unregisterResult3 | unregisterResult4;
             }
             else
             {
