@@ -179,7 +179,7 @@ namespace CDS.CustomAction.Tests
         }
 
         [Fact]
-        public void SetMustRebootValue_MovesAMalformedConfigToBakThenBak2()
+        public void SetMustRebootValue_MovesAMalformedConfigToBakThenBak2_ReplacingAnOldBak2()
         {
             using (Installation installation = new Installation())
             {
@@ -195,6 +195,10 @@ namespace CDS.CustomAction.Tests
                 Assert.Equal("<first", File.ReadAllText(config + ".bak"));
                 Assert.Equal("<second", File.ReadAllText(config + ".bak2"));
                 Assert.True(RebootDate(folder) > 0);
+
+                File.WriteAllText(config, "<third");
+                CustomActions.SetMustRebootValue(installation.Session);
+                Assert.Equal("<third", File.ReadAllText(config + ".bak2"));
             }
         }
 
