@@ -15,16 +15,22 @@ namespace CDS.CustomAction.Tests
         private static readonly string LocalAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
         [Fact]
-        public void CreateInstallationTimestamp_CreatesInstalledDat()
+        public void CreateInstallationTimestamp_CreatesInstalledDat_InTheFolderOfADeferredOrAnImmediateCall()
         {
             using (Installation installation = new Installation())
             {
-                string folder = installation.NewFolder();
-                installation.Session["CustomActionData"] = folder;
-
+                string deferredFolder = installation.NewFolder();
+                installation.Session["CustomActionData"] = deferredFolder;
                 Assert.Equal(ActionResult.Success, CustomActions.CreateInstallationTimestamp(installation.Session));
+                Assert.True(File.Exists(Path.Combine(deferredFolder, "Installed.dat")));
+            }
 
-                Assert.True(File.Exists(Path.Combine(folder, "Installed.dat")));
+            using (Installation installation = new Installation())
+            {
+                string immediateFolder = installation.NewFolder();
+                installation.Session["CreateInstallationTimestamp.WixCustomAction"] = immediateFolder;
+                Assert.Equal(ActionResult.Success, CustomActions.CreateInstallationTimestamp(installation.Session));
+                Assert.True(File.Exists(Path.Combine(immediateFolder, "Installed.dat")));
             }
         }
 
@@ -36,20 +42,6 @@ namespace CDS.CustomAction.Tests
                 installation.Session["CustomActionData"] = Path.Combine(installation.NewFolder(), "missing");
 
                 Assert.Equal(ActionResult.Failure, CustomActions.CreateInstallationTimestamp(installation.Session));
-            }
-        }
-
-        [Fact]
-        public void ImmediateAction_ReadsItsArgumentFromActionWixCustomAction()
-        {
-            using (Installation installation = new Installation())
-            {
-                string folder = installation.NewFolder();
-                installation.Session["CreateInstallationTimestamp.WixCustomAction"] = folder;
-
-                Assert.Equal(ActionResult.Success, CustomActions.CreateInstallationTimestamp(installation.Session));
-
-                Assert.True(File.Exists(Path.Combine(folder, "Installed.dat")));
             }
         }
 
