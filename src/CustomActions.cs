@@ -101,13 +101,12 @@ namespace CDS.CustomAction
                 {
                     try
                     {
-                        if (cds3Key.KeyExists(DesktopSearch3KeyName))
+                        if (cds3Key.KeyExists(Path.Combine(SoftwareRegistryPath, DesktopSearch3KeyName)))
                         {
                             // Writes the install path, relative to SOFTWARE\Copernic, as
                             // GlobalConfigRegKey under CopernicCDS8. This happens only when
-                            // DesktopSearch2 exists under the 32-bit base key used by
-                            // RegistryManager.
-                            cds3Key.WriteValue(@"DesktopSearch2\CopernicCDS8", GlobalConfigRegistryKeyName, Path.Combine(SoftwareRegistryPath, CopernicRegistryKeyName, cdsInstallPath), true);
+                            // SOFTWARE\DesktopSearch2 exists in the 32-bit view.
+                            cds3Key.WriteValue(@"SOFTWARE\DesktopSearch2\CopernicCDS8", GlobalConfigRegistryKeyName, Path.Combine(SoftwareRegistryPath, CopernicRegistryKeyName, cdsInstallPath), true);
                         }
                     }
                     catch (RegistryManagerException ex)
@@ -1407,13 +1406,13 @@ namespace CDS.CustomAction
 
             if (!process.HasExited)
             {
-                // Kill is asynchronous, so HasExited can still be false right after it. In that
-                // case Failure is reported even though the process may exit moments later.
+                // Kill is asynchronous, so the process is given the same grace period to end
+                // before Failure is reported.
                 process.Kill();
 
                 session.Log("Process not closed, will kill it : " + process);
 
-                if (process.HasExited == false)
+                if (!process.WaitForExit(WaitForExitTimeout))
                 {
                     return ActionResult.Failure;
                 }
@@ -1447,7 +1446,7 @@ namespace CDS.CustomAction
 
                 session.Log("Process not closed, will kill it : " + process);
 
-                if (process.HasExited == false)
+                if (!process.WaitForExit(WaitForExitTimeout))
                 {
                     return ActionResult.Failure;
                 }

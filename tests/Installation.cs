@@ -24,7 +24,6 @@ namespace CDS.CustomAction.Tests
         public Installation()
         {
             Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
-            Registry.LocalMachine.DeleteSubKeyTree(Constant("DesktopSearch3KeyName"), false);
             Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE", false);
 
             logFile = Path.Combine(NewFolder(), "install.log");

@@ -13,7 +13,7 @@ namespace CDS.CustomAction.Tests
     /// </summary>
     public class RegistryJobsTests
     {
-        private static readonly string DesktopSearch2 = Installation.Constant("DesktopSearch3KeyName");
+        private static readonly string DesktopSearch2 = Path.Combine("SOFTWARE", Installation.Constant("DesktopSearch3KeyName"));
         private static readonly string AddInKey = Installation.Constant("VstoAddInRegKeyPath");
         private static readonly string RunKey = Installation.Constant("StartUpRegistryKey");
 
@@ -44,15 +44,14 @@ namespace CDS.CustomAction.Tests
         {
             using (Installation installation = new Installation())
             {
-                string key = Path.Combine("SOFTWARE", DesktopSearch2);
-                using (RegistryKey subKey = Registry.LocalMachine.CreateSubKey(Path.Combine(key, "Sub")))
+                using (RegistryKey subKey = Registry.LocalMachine.CreateSubKey(Path.Combine(DesktopSearch2, "Sub")))
                 {
                     subKey.SetValue("Name", "Value");
                 }
 
                 Assert.Equal(ActionResult.Success, CustomActions.DeleteCds3RepairCommand(installation.Session));
 
-                Assert.Null(Registry.LocalMachine.OpenSubKey(key));
+                Assert.Null(Registry.LocalMachine.OpenSubKey(DesktopSearch2));
             }
         }
 
