@@ -97,16 +97,16 @@ namespace CDS.CustomAction
 
             try
             {
-                using(IRegistryManager cds3Key = LocalMachine32)
+                using(IRegistryManager localMachine = LocalMachine32)
                 {
                     try
                     {
-                        if (cds3Key.KeyExists(Path.Combine(SoftwareRegistryPath, DesktopSearch3KeyName)))
+                        if (localMachine.KeyExists(Path.Combine(SoftwareRegistryPath, DesktopSearch3KeyName)))
                         {
                             // Writes the install path, relative to SOFTWARE\Copernic, as
                             // GlobalConfigRegKey under CopernicCDS8. This happens only when
                             // SOFTWARE\DesktopSearch2 exists in the 32-bit view.
-                            cds3Key.WriteValue(@"SOFTWARE\DesktopSearch2\CopernicCDS8", GlobalConfigRegistryKeyName, Path.Combine(SoftwareRegistryPath, CopernicRegistryKeyName, cdsInstallPath), true);
+                            localMachine.WriteValue(@"SOFTWARE\DesktopSearch2\CopernicCDS8", GlobalConfigRegistryKeyName, Path.Combine(SoftwareRegistryPath, CopernicRegistryKeyName, cdsInstallPath), true);
                         }
                     }
                     catch (RegistryManagerException ex)
@@ -139,13 +139,13 @@ namespace CDS.CustomAction
 
             try
             {
-                using(IRegistryManager cds3Key = LocalMachine32)
+                using(IRegistryManager localMachine = LocalMachine32)
                 {
                     try
                     {
                         // The whole DesktopSearch2 key is deleted from the 32-bit view. Any
                         // failure is logged, and the action always succeeds.
-                        cds3Key.DeleteKey(Path.Combine(SoftwareRegistryPath, DesktopSearch3KeyName));
+                        localMachine.DeleteKey(Path.Combine(SoftwareRegistryPath, DesktopSearch3KeyName));
                     }
                     catch(RegistryManagerException e)
                     {
@@ -346,23 +346,23 @@ namespace CDS.CustomAction
             session.Log("Begin RemoveStartupEntry");
 
             ActionResult result = ActionResult.Success;
-            RegistryKey path = null;
+            RegistryKey startupKey = null;
 
             try
             {
-                path = Registry.CurrentUser.OpenSubKey(StartUpRegistryKey, true);
+                startupKey = Registry.CurrentUser.OpenSubKey(StartUpRegistryKey, true);
 
-                if (path == null)
+                if (startupKey == null)
                 {
                     result = ActionResult.NotExecuted;
                 }
-                else if (!(path.GetValue("Copernic Desktop Search") is string))
+                else if (!(startupKey.GetValue("Copernic Desktop Search") is string))
                 {
                     result = ActionResult.NotExecuted;
                 }
                 else
                 {
-                    path.DeleteValue("Copernic Desktop Search");
+                    startupKey.DeleteValue("Copernic Desktop Search");
                 }
             }
             catch (Exception ex)
@@ -371,7 +371,7 @@ namespace CDS.CustomAction
             }
             finally
             {
-                path?.Dispose();
+                startupKey?.Dispose();
             }
 
             session.Log("End RemoveStartupEntry");
@@ -1043,13 +1043,13 @@ namespace CDS.CustomAction
                     return result;
                 }
 
-                CurrentUserUnregisterDelegate dllUnregisterServer = dll.GetProcedure("CurrentUserUnregister", typeof(CurrentUserUnregisterDelegate)) as CurrentUserUnregisterDelegate;
-                if (dllUnregisterServer == null)
+                CurrentUserUnregisterDelegate currentUserUnregister = dll.GetProcedure("CurrentUserUnregister", typeof(CurrentUserUnregisterDelegate)) as CurrentUserUnregisterDelegate;
+                if (currentUserUnregister == null)
                 {
                     return ActionResult.Failure;
                 }
 
-                int errorCodeValue = dllUnregisterServer();
+                int errorCodeValue = currentUserUnregister();
                 if (errorCodeValue < 0)
                 {
                     session.Log($"Warning: Function {"CurrentUserUnregister"} (in {connectorPath}) failed with HRESULT=0x{errorCodeValue:X8}");
@@ -1255,11 +1255,11 @@ namespace CDS.CustomAction
             xmlDocument.AppendChild(xmlDocument.CreateXmlDeclaration("1.0", "utf-8", null));
 
             XmlElement root = CreateRootNode(xmlDocument);
-            XmlElement wirInstaller = CreateInstallerNode(xmlDocument);
+            XmlElement installerNode = CreateInstallerNode(xmlDocument);
             XmlElement installationDate = CreateMustRebootInstallationDateNode(xmlDocument);
 
-            wirInstaller.AppendChild(installationDate);
-            root.AppendChild(wirInstaller);
+            installerNode.AppendChild(installationDate);
+            root.AppendChild(installerNode);
             xmlDocument.AppendChild(root);
             xmlDocument.Save(configFile);
         }
@@ -1469,22 +1469,22 @@ namespace CDS.CustomAction
             }
         }
 
-        private static IEnumerable<ProcessObject> GetProcessList(string installLocation, ProcessGroup processType)
+        private static IEnumerable<ProcessObject> GetProcessList(string installLocation, ProcessGroup processGroup)
         {
-            return GetExecutingProcessList(GetFileNames(installLocation, processType));
+            return GetExecutingProcessList(GetFileNames(installLocation, processGroup));
         }
 
         /// <summary>
-        /// Retrieve the name of every file in the given directory.
+        /// Retrieve the path of every executable of the process group in the given directory.
         /// A directory can be given as an absolute or relative path, a file cannot.
         /// When no matching files are found, the method will succeed, but the IEnumerable<string> result will be empty.
         /// </summary>
         /// <param name="installLocation">The directory to search.</param>
-        /// <param name="moduleName">Represent either DS4+, DS3 or Outlook Connector process name. Not a real module name.</param>
-        /// <returns>List of file names in the directory. Will return the file name without the path even if a full path is given to the directory.</returns>
+        /// <param name="processGroup">Either DS4+, DS3, the plugins service or the Outlook Connector.</param>
+        /// <returns>The lower-case paths of the group's executables, each joined to the directory as given.</returns>
         /// <exception cref="ArgumentNullException">If the directory name is null or empty.</exception>
         /// <exception cref="DirectoryNotFoundException">The specified path is invalid (eg. it is on an unmapped drive).</exception>
-        private static IList<string> GetFileNames(string installLocation, ProcessGroup moduleName)
+        private static IList<string> GetFileNames(string installLocation, ProcessGroup processGroup)
         {
             List<string> processPath = new List<string>();
 
@@ -1494,36 +1494,36 @@ namespace CDS.CustomAction
 
             // Each file name is compared against the group's executable names; matching names are
             // turned into lower-case full paths for the WMI match.
-            foreach(string exeFilePath in fileExes.Select(Path.GetFileName).Where(exeFileName => !String.IsNullOrEmpty(exeFileName)))
+            foreach(string exeFileName in fileExes.Select(Path.GetFileName).Where(fileName => !String.IsNullOrEmpty(fileName)))
             {
-                switch(moduleName)
+                switch(processGroup)
                 {
                     case ProcessGroup.DesktopSearch4AndUp:
-                        if(String.Equals(exeFilePath, AppExecutableName, StringComparison.CurrentCultureIgnoreCase))
+                        if(String.Equals(exeFileName, AppExecutableName, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFilePath));
+                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFileName));
                         }
                         break;
                     case ProcessGroup.PluginsService:
-                        if (String.Equals(exeFilePath, PluginsServiceExecutableName, StringComparison.CurrentCultureIgnoreCase))
+                        if (String.Equals(exeFileName, PluginsServiceExecutableName, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFilePath));
+                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFileName));
                         }
                         break;
                     case ProcessGroup.OutlookConnector:
-                       if (String.Equals(exeFilePath, OutlookConnectorExecutableName, StringComparison.CurrentCultureIgnoreCase))
+                       if (String.Equals(exeFileName, OutlookConnectorExecutableName, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFilePath));
+                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFileName));
                         }
                         break;
                     case ProcessGroup.DesktopSearch3:
-                        if(String.Equals(exeFilePath, Cds3ExecutableName, StringComparison.CurrentCultureIgnoreCase))
+                        if(String.Equals(exeFileName, Cds3ExecutableName, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFilePath));
+                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFileName));
                         }
-                        if(String.Equals(exeFilePath, Cds3ServiceName, StringComparison.CurrentCultureIgnoreCase))
+                        if(String.Equals(exeFileName, Cds3ServiceName, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFilePath));
+                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFileName));
                         }
                         break;
                 }
@@ -1642,8 +1642,8 @@ namespace CDS.CustomAction
                     .Join(moc.Cast<ManagementObject>(), process => process.Id, mo => (int)((uint)mo["ProcessId"]), (process, mo) => new { process, ExecutablePath = (string)mo["ExecutablePath"] })
                     .Where(item =>item.ExecutablePath != null )
                     .SelectMany(item => names, (item, name) => new { item, name })
-                    .Where(ac => Path.GetFullPath(ac.item.ExecutablePath).EndsWith(ac.name, StringComparison.OrdinalIgnoreCase))
-                    .Select(ac => new ProcessObject(ac.item.process, Path.GetFullPath(ac.item.ExecutablePath)))
+                    .Where(candidate => Path.GetFullPath(candidate.item.ExecutablePath).EndsWith(candidate.name, StringComparison.OrdinalIgnoreCase))
+                    .Select(candidate => new ProcessObject(candidate.item.process, Path.GetFullPath(candidate.item.ExecutablePath)))
                     .ToList();
             }
         }
