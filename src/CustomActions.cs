@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -988,7 +987,7 @@ namespace CDS.CustomAction
                 int errorCodeValue = dllRegisterServer();
                 if (errorCodeValue < 0)
                 {
-                    session.Log($"Warning: Function {"DllRegisterServer"} (in {connectorPath}) failed with HRESULT=0x{errorCodeValue:X8}");
+                    session.Log($"Warning: Function DllRegisterServer (in {connectorPath}) failed with HRESULT=0x{errorCodeValue:X8}");
                 }
             }
 
@@ -1052,7 +1051,7 @@ namespace CDS.CustomAction
                 int errorCodeValue = currentUserUnregister();
                 if (errorCodeValue < 0)
                 {
-                    session.Log($"Warning: Function {"CurrentUserUnregister"} (in {connectorPath}) failed with HRESULT=0x{errorCodeValue:X8}");
+                    session.Log($"Warning: Function CurrentUserUnregister (in {connectorPath}) failed with HRESULT=0x{errorCodeValue:X8}");
                 }
             }
 
