@@ -564,26 +564,26 @@ namespace CDS.CustomAction
                         session.Log("Fail to register SearchPlatformPlugins.dll");
                     }
 
-                    ActionResult registerResult1 = RegisterConnector(Path.Combine(connectorDir, "SharedInterfacesPS.dll"), session);
-                    if (registerResult1 != ActionResult.Success)
+                    ActionResult sharedInterfacesRegisterResult = RegisterConnector(Path.Combine(connectorDir, "SharedInterfacesPS.dll"), session);
+                    if (sharedInterfacesRegisterResult != ActionResult.Success)
                     {
                         session.Log("Fail to register SharedInterfacesPS.dll");
                     }
 
-                    ActionResult registerResult2 = RegisterConnector(Path.Combine(connectorDir, "CCLIndexingPluginsPS.dll"), session);
-                    if (registerResult2 != ActionResult.Success)
+                    ActionResult indexingPluginsRegisterResult = RegisterConnector(Path.Combine(connectorDir, "CCLIndexingPluginsPS.dll"), session);
+                    if (indexingPluginsRegisterResult != ActionResult.Success)
                     {
                         session.Log("Fail to register CCLIndexingPluginsPS.dll");
                     }
 
-                    ActionResult registerResult3 = RegisterConnector(Path.Combine(connectorDir, "CCLOpenIndexingPS.dll"), session);
-                    if (registerResult3 != ActionResult.Success)
+                    ActionResult openIndexingRegisterResult = RegisterConnector(Path.Combine(connectorDir, "CCLOpenIndexingPS.dll"), session);
+                    if (openIndexingRegisterResult != ActionResult.Success)
                     {
                         session.Log("Fail to register CCLOpenIndexingPS.dll");
                     }
 
-                    ActionResult registerResult4 = RegisterConnector(Path.Combine(connectorDir, "SearchPlatform.dll"), session);
-                    if (registerResult4 != ActionResult.Success)
+                    ActionResult searchPlatformRegisterResult = RegisterConnector(Path.Combine(connectorDir, "SearchPlatform.dll"), session);
+                    if (searchPlatformRegisterResult != ActionResult.Success)
                     {
                         session.Log("Fail to register SearchPlatform.dll");
                     }
@@ -592,7 +592,7 @@ namespace CDS.CustomAction
                     // result leaves a non-zero value; each result is Success or Failure, so the
                     // combination is one of them. The SearchPlatformPlugins.dll result is logged
                     // only and never included in the combined result.
-                    result = registerResult1 | registerResult2 | registerResult3 | registerResult4;
+                    result = sharedInterfacesRegisterResult | indexingPluginsRegisterResult | openIndexingRegisterResult | searchPlatformRegisterResult;
                 }
             }
             else
@@ -621,26 +621,26 @@ namespace CDS.CustomAction
             {
                 string connectorDir = GetCustomActionDataArgument(session);
 
-                ActionResult unregisterResult1 = UnregisterConnector(Path.Combine(connectorDir, "SharedInterfacesPS.dll"), session);
-                if (unregisterResult1 != ActionResult.Success)
+                ActionResult sharedInterfacesUnregisterResult = UnregisterConnector(Path.Combine(connectorDir, "SharedInterfacesPS.dll"), session);
+                if (sharedInterfacesUnregisterResult != ActionResult.Success)
                 {
                     session.Log("Fail to register SharedInterfacesPS.dll");
                 }
 
-                ActionResult unregisterResult2 = UnregisterConnector(Path.Combine(connectorDir, "CCLIndexingPluginsPS.dll"), session);
-                if (unregisterResult2 != ActionResult.Success)
+                ActionResult indexingPluginsUnregisterResult = UnregisterConnector(Path.Combine(connectorDir, "CCLIndexingPluginsPS.dll"), session);
+                if (indexingPluginsUnregisterResult != ActionResult.Success)
                 {
                     session.Log("Fail to register CCLIndexingPluginsPS.dll");
                 }
 
-                ActionResult unregisterResult3 = UnregisterConnector(Path.Combine(connectorDir, "CCLOpenIndexingPS.dll"), session);
-                if (unregisterResult3 != ActionResult.Success)
+                ActionResult openIndexingUnregisterResult = UnregisterConnector(Path.Combine(connectorDir, "CCLOpenIndexingPS.dll"), session);
+                if (openIndexingUnregisterResult != ActionResult.Success)
                 {
                     session.Log("Fail to register CCLOpenIndexingPS.dll");
                 }
 
-                ActionResult unregisterResult4 = UnregisterConnector(Path.Combine(connectorDir, "SearchPlatform.dll"), session);
-                if (unregisterResult4 != ActionResult.Success)
+                ActionResult searchPlatformUnregisterResult = UnregisterConnector(Path.Combine(connectorDir, "SearchPlatform.dll"), session);
+                if (searchPlatformUnregisterResult != ActionResult.Success)
                 {
                     session.Log("Fail to register SearchPlatform.dll");
                 }
@@ -653,7 +653,7 @@ namespace CDS.CustomAction
                 // As in RegisterX64Dll, SearchPlatformPlugins.dll is left out of the combined
                 // result. It is unregistered last, after the proxy/stub dlls and
                 // SearchPlatform.dll, which is the reverse of the register order.
-                result = unregisterResult1 | unregisterResult2 | unregisterResult3 | unregisterResult4;
+                result = sharedInterfacesUnregisterResult | indexingPluginsUnregisterResult | openIndexingUnregisterResult | searchPlatformUnregisterResult;
             }
             else
             {
@@ -1208,10 +1208,10 @@ namespace CDS.CustomAction
                 if (installLocation != null && Directory.Exists(installLocation))
                 {
                     // Try to close the applications for real.
-                    ActionResult closeApp = CloseCds3App(session, installLocation);
+                    ActionResult closeResult = CloseCds3App(session, installLocation);
                     // NotExecuted (nothing was running) still lets the uninstaller run. Only
                     // Failure, meaning a process survived the kill, blocks it.
-                    if(closeApp != ActionResult.Failure)
+                    if(closeResult != ActionResult.Failure)
                     {
                         // Run the uninstaller.
                         string uninstallPath = Path.Combine(installLocation, "uninst.exe");
@@ -1485,7 +1485,7 @@ namespace CDS.CustomAction
         /// <exception cref="DirectoryNotFoundException">The specified path is invalid (eg. it is on an unmapped drive).</exception>
         private static IList<string> GetFileNames(string installLocation, ProcessGroup processGroup)
         {
-            List<string> processPath = new List<string>();
+            List<string> processPaths = new List<string>();
 
             // Only the top level of the install folder is scanned, so executables in subfolders
             // are never targeted. A missing directory throws DirectoryNotFoundException.
@@ -1500,35 +1500,35 @@ namespace CDS.CustomAction
                     case ProcessGroup.DesktopSearch4AndUp:
                         if(String.Equals(exeFileName, AppExecutableName, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFileName));
+                            processPaths.Add(FormatCompleteProcessPath(installLocation, exeFileName));
                         }
                         break;
                     case ProcessGroup.PluginsService:
                         if (String.Equals(exeFileName, PluginsServiceExecutableName, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFileName));
+                            processPaths.Add(FormatCompleteProcessPath(installLocation, exeFileName));
                         }
                         break;
                     case ProcessGroup.OutlookConnector:
                        if (String.Equals(exeFileName, OutlookConnectorExecutableName, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFileName));
+                            processPaths.Add(FormatCompleteProcessPath(installLocation, exeFileName));
                         }
                         break;
                     case ProcessGroup.DesktopSearch3:
                         if(String.Equals(exeFileName, Cds3ExecutableName, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFileName));
+                            processPaths.Add(FormatCompleteProcessPath(installLocation, exeFileName));
                         }
                         if(String.Equals(exeFileName, Cds3ServiceName, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            processPath.Add(FormatCompleteProcessPath(installLocation, exeFileName));
+                            processPaths.Add(FormatCompleteProcessPath(installLocation, exeFileName));
                         }
                         break;
                 }
             }
 
-            return processPath;
+            return processPaths;
         }
 
         /// <summary>
