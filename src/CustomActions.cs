@@ -771,10 +771,9 @@ namespace CDS.CustomAction
 
             session.Log("Begin UninstallOutlookConnector");
 
-            ActionResult result;
             string installLocation = GetCustomActionDataArgument(session);
 
-            result = InternalUninstallOutlookConnector(session, installLocation);
+            ActionResult result = InternalUninstallOutlookConnector(session, installLocation);
 
             session.Log("End UninstallOutlookConnector");
 
